@@ -139,22 +139,10 @@ namespace AppInstaller
         private static async System.Threading.Tasks.Task<int> RunSilentAsync(
             CommandLineOptions options, InstallerConfig config, bool isUninstallMode, string currentExe)
         {
-            // Resolve scope: command line wins, then the existing installation, then the designer choice.
-            bool allUsers = string.Equals(options.Scope, "AllUsers", StringComparison.OrdinalIgnoreCase)
-                || (options.Scope == null && string.Equals(config.InstallScope, "AllUsers", StringComparison.OrdinalIgnoreCase));
-
             // Detection is skipped when uninstalling, so upgrade logging and scope inheritance
             // apply to installs only.
-            ExistingInstall detectedExisting = isUninstallMode ? null : UpgradeManager.Detect(config);
-            // A detected install whose folder no longer exists still gets logged as existing
-            // below, but it is not reused for scope or target directory.
-            bool existingAvailable = detectedExisting != null && detectedExisting.LocationExists;
-
-            if (existingAvailable && options.Scope == null)
-            {
-                // Without a scope on the command line, an existing installation decides it.
-                allUsers = detectedExisting.AllUsers;
-            }
+            ExistingInstall? detectedExisting = isUninstallMode ? null : UpgradeManager.Detect(config);
+            bool allUsers = ResolveAllUsers(options, config, detectedExisting);
 
             string uninstallTarget = isUninstallMode
                 ? UninstallerEngine.ResolveInstallDirectory(config, options.InstallDirectory, currentExe)
@@ -174,26 +162,11 @@ namespace AppInstaller
                 return 1;
             }
 
-            // Target precedence is the explicit directory, then the existing install location,
-            // then the scope default. An explicit directory does not stop an existing install from
-            // deciding the scope.
             string targetDir = isUninstallMode
-                ? uninstallTarget
-                : (options.InstallDirectory
-                    ?? (existingAvailable ? detectedExisting.InstallLocation : ScopeManager.GetDefaultInstallDirectory(config, allUsers)));
+                ? uninstallTarget!
+                : ResolveTargetDirectory(options, config, detectedExisting, allUsers);
 
-            InstallLog.Write($"Application: {config.AppName} {config.AppVersion} ({config.Publisher})");
-            InstallLog.Write("Target directory: " + targetDir);
-            InstallLog.Write("Scope: " + (allUsers ? "AllUsers" : "PerUser"));
-
-            if (detectedExisting != null)
-            {
-                InstallLog.Write("Existing installation found: version " + detectedExisting.DisplayVersion + " at " + detectedExisting.InstallLocation);
-                // A positive result is an upgrade, zero a reinstall and a negative one a
-                // downgrade. A downgrade is only logged, not refused.
-                int versionComparison = UpgradeManager.CompareVersions(config.AppVersion, detectedExisting.DisplayVersion);
-                InstallLog.Write(versionComparison > 0 ? "This is an upgrade." : (versionComparison == 0 ? "This is a reinstall of the same version." : "This is a downgrade."));
-            }
+            LogTarget(config, targetDir, allUsers, detectedExisting);
 
             try
             {
@@ -234,152 +207,7 @@ namespace AppInstaller
                     return 1;
                 }
 
-                // ── Close running application ──
-                if (ProcessManager.IsAppRunning(config.MainExecutable, config.AppMutexName))
-                {
-                    // An explicit command-line choice overrides the configured default; null falls
-                    // back to the config.
-                    bool closeRequested = options.CloseApplications ?? config.AutoCloseRunningProcesses;
-                    InstallLog.Write(config.MainExecutable + " is running; " + (closeRequested ? "closing it" : "leaving it running") + ".");
-                    if (closeRequested)
-                    {
-                        ProcessManager.CloseApp(config.MainExecutable);
-                    }
-                }
-
-                // ── Prerequisites ──
-                if (config.Prerequisites != null && config.Prerequisites.Count > 0)
-                {
-                    InstallLog.Section("Prerequisites");
-                    foreach (Prerequisite prereq in config.Prerequisites)
-                    {
-                        if (PrerequisiteManager.IsInstalled(prereq))
-                        {
-                            InstallLog.Write(prereq.Name + ": already present.");
-                            continue;
-                        }
-
-                        InstallLog.Write(prereq.Name + ": installing.");
-                        bool ok = await PrerequisiteManager.InstallPrerequisiteAsync(prereq);
-                        InstallLog.Write(prereq.Name + ": " + (ok ? "installed" : "FAILED") + ".");
-                        if (!ok)
-                        {
-                            // Throwing stops all later steps, including extraction and
-                            // registration.
-                            throw new InvalidOperationException("Required component '" + prereq.Name + "' could not be installed.");
-                        }
-                    }
-                }
-
-                // ── Pre-install actions ──
-                InstallLog.Section("Pre-install actions");
-                await HookManager.ExecuteHooksAsync(config.Hooks, "PreInstall", targetDir, config);
-
-                // ── Extract the embedded payload ──
-                InstallLog.Section("Extracting files");
-                // Read the previous manifest before the new one is saved into the same directory,
-                // or orphan detection would compare the new manifest with itself.
-                InstallManifest previousManifest = InstallManifest.Load(targetDir);
-                ExtractionResult extraction = await ExtractionEngine.ExtractPayloadAsync(targetDir);
-                InstallLog.Write($"{extraction.Files.Count} file(s) written to {targetDir}.");
-
-                // ── Shortcuts, PATH, startup, file associations ──
-                var createdShortcuts = new System.Collections.Generic.List<string>();
-                var createdShortcutFolders = new System.Collections.Generic.List<string>();
-                string mainExePath = Path.Combine(targetDir, config.MainExecutable);
-                // This file name is what makes a copy of Setup.exe start in uninstall mode.
-                string uninstallerPath = Path.Combine(targetDir, "Uninstall.exe");
-                // A blank icon setting becomes null rather than a path to the directory itself.
-                string iconPath = string.IsNullOrWhiteSpace(config.IconFile) ? null : Path.Combine(targetDir, config.IconFile);
-
-                // With /NOICONS both shortcut lists stay empty, so the manifest records no
-                // shortcuts.
-                if (options.NoIcons)
-                {
-                    InstallLog.Write("Shortcuts skipped (/NOICONS).");
-                }
-                else
-                {
-                    if (config.CreateDesktopShortcut)
-                    {
-                        createdShortcuts.Add(ShortcutManager.CreateDesktopShortcut(config.AppName, mainExePath, config.Description, allUsers, iconPath));
-                    }
-
-                    if (config.CreateStartMenuShortcut)
-                    {
-                        createdShortcuts.Add(ShortcutManager.CreateStartMenuShortcut(config.AppName, mainExePath, config.Description, allUsers, config.StartMenuFolder, iconPath));
-                        if (!string.IsNullOrWhiteSpace(config.StartMenuFolder))
-                        {
-                            // The folder is recorded in the manifest only when a custom Start Menu
-                            // folder is set. The uninstall shortcut is created only in that case.
-                            createdShortcutFolders.Add(ShortcutManager.GetStartMenuFolderPath(config.StartMenuFolder, allUsers));
-                            if (config.CreateUninstallShortcut)
-                            {
-                                createdShortcuts.Add(ShortcutManager.CreateUninstallShortcut(config.AppName, uninstallerPath, allUsers, config.StartMenuFolder, iconPath));
-                            }
-                        }
-                    }
-
-                    foreach (string shortcut in createdShortcuts)
-                    {
-                        InstallLog.Write("Shortcut created: " + shortcut);
-                    }
-                }
-
-                if (config.OptionAddToPath)
-                {
-                    EnvironmentManager.AddToPath(targetDir, allUsers);
-                    InstallLog.Write("Added to PATH.");
-                }
-
-                if (config.OptionStartWithWindows)
-                {
-                    EnvironmentManager.SetRunAtStartup(config.AppName, mainExePath, allUsers);
-                    InstallLog.Write("Registered to run at startup.");
-                }
-
-                if (config.FileAssociations != null)
-                {
-                    foreach (FileAssociation association in config.FileAssociations)
-                    {
-                        FileAssociationManager.Register(association, mainExePath, allUsers);
-                        InstallLog.Write("File association registered: " + association.Extension + " -> " + association.ProgId);
-                    }
-                }
-
-                // ── Post-install actions ──
-                InstallLog.Section("Post-install actions");
-                // Runs after shortcuts, PATH, startup and associations, but before the manifest
-                // and registry entry exist.
-                await HookManager.ExecuteHooksAsync(config.Hooks, "PostInstall", targetDir, config);
-
-                // ── Manifest, orphan cleanup, uninstall registry entry ──
-                InstallManifest manifest = new InstallManifest
-                {
-                    AppName = config.AppName,
-                    AppVersion = config.AppVersion,
-                    InstallScope = allUsers ? "AllUsers" : "PerUser",
-                    InstallDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                    Files = extraction.Files,
-                    Directories = extraction.Directories,
-                    Shortcuts = createdShortcuts,
-                    ShortcutFolders = createdShortcutFolders
-                };
-                manifest.Save(targetDir);
-
-                if (previousManifest != null)
-                {
-                    // Runs only on top of an earlier install with a manifest, after the new
-                    // manifest is saved.
-                    int removedOrphans = InstallManifest.RemoveOrphans(previousManifest, manifest, targetDir);
-                    InstallLog.Write($"{removedOrphans} item(s) from the previous version removed.");
-                }
-
-                // Registered last, so an entry in Add/Remove Programs appears only after every
-                // earlier step completed without throwing.
-                RegistryManager.RegisterApp(config, targetDir, uninstallerPath, allUsers);
-                InstallLog.Write("Registered in Add/Remove Programs as '" + config.RegistryKeyName + "'.");
-
+                await InstallAsync(options, config, targetDir, allUsers);
                 ConsoleOutput.WriteLine($"{config.AppName} {config.AppVersion} installed to {targetDir}");
                 return 0;
             }
@@ -403,6 +231,226 @@ namespace AppInstaller
 
                 return 4;
             }
+        }
+
+        /// <summary>What the run is about to do, in the log of the silent run and the wizard alike.</summary>
+        internal static void LogTarget(InstallerConfig config, string targetDir, bool allUsers, ExistingInstall? detectedExisting)
+        {
+        InstallLog.Write($"Application: {config.AppName} {config.AppVersion} ({config.Publisher})");
+        InstallLog.Write("Target directory: " + targetDir);
+        InstallLog.Write("Scope: " + (allUsers ? "AllUsers" : "PerUser"));
+
+        if (detectedExisting != null)
+        {
+            InstallLog.Write("Existing installation found: version " + detectedExisting.DisplayVersion + " at " + detectedExisting.InstallLocation);
+            // A positive result is an upgrade, zero a reinstall and a negative one a
+            // downgrade. A downgrade is only logged, not refused.
+            int versionComparison = UpgradeManager.CompareVersions(config.AppVersion, detectedExisting.DisplayVersion);
+            InstallLog.Write(versionComparison > 0 ? "This is an upgrade." : (versionComparison == 0 ? "This is a reinstall of the same version." : "This is a downgrade."));
+        }
+        }
+
+        /// <summary>
+        /// Resolve scope: command line wins, then the existing installation, then the designer
+        /// choice. The silent run and the wizard both start from this.
+        /// </summary>
+        internal static bool ResolveAllUsers(CommandLineOptions options, InstallerConfig config, ExistingInstall? detectedExisting)
+        {
+            bool allUsers = string.Equals(options.Scope, "AllUsers", StringComparison.OrdinalIgnoreCase)
+                || (options.Scope == null && string.Equals(config.InstallScope, "AllUsers", StringComparison.OrdinalIgnoreCase));
+
+            // A detected install whose folder no longer exists still gets logged as existing,
+            // but it is not reused for scope or target directory.
+            if (detectedExisting != null && detectedExisting.LocationExists && options.Scope == null)
+            {
+                // Without a scope on the command line, an existing installation decides it.
+                allUsers = detectedExisting.AllUsers;
+            }
+
+            return allUsers;
+        }
+
+        /// <summary>
+        /// Target precedence is the explicit directory, then the existing install location, then
+        /// the scope default. An explicit directory does not stop an existing install from
+        /// deciding the scope.
+        /// </summary>
+        internal static string ResolveTargetDirectory(CommandLineOptions options, InstallerConfig config, ExistingInstall? detectedExisting, bool allUsers)
+        {
+            return options.InstallDirectory
+                ?? (detectedExisting != null && detectedExisting.LocationExists ? detectedExisting.InstallLocation : ScopeManager.GetDefaultInstallDirectory(config, allUsers));
+        }
+
+        /// <summary>
+        /// The install itself, from closing the running app to the registry entry, for the silent
+        /// run and the wizard alike. Throws on any failure, and OperationCanceledException when
+        /// cancelled; steps already done are left in place. Each step is reported to steps by its
+        /// text key before it runs.
+        /// </summary>
+        internal static async System.Threading.Tasks.Task InstallAsync(
+            CommandLineOptions options, InstallerConfig config, string targetDir, bool allUsers,
+            IProgress<string>? steps = null,
+            IProgress<(int percent, string currentStep)>? progress = null,
+            System.Threading.CancellationToken cancellationToken = default)
+        {
+            void Step(string key)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                steps?.Report(key);
+            }
+
+            // ── Close running application ──
+            Step("StepClosingApp");
+            if (ProcessManager.IsAppRunning(config.MainExecutable, config.AppMutexName))
+            {
+                // An explicit command-line choice overrides the configured default; null falls
+                // back to the config.
+                bool closeRequested = options.CloseApplications ?? config.AutoCloseRunningProcesses;
+                InstallLog.Write(config.MainExecutable + " is running; " + (closeRequested ? "closing it" : "leaving it running") + ".");
+                if (closeRequested)
+                {
+                    ProcessManager.CloseApp(config.MainExecutable);
+                }
+            }
+
+            // ── Prerequisites ──
+            if (config.Prerequisites != null && config.Prerequisites.Count > 0)
+            {
+                Step("StepPrerequisites");
+                InstallLog.Section("Prerequisites");
+                foreach (Prerequisite prereq in config.Prerequisites)
+                {
+                    if (PrerequisiteManager.IsInstalled(prereq))
+                    {
+                        InstallLog.Write(prereq.Name + ": already present.");
+                        continue;
+                    }
+
+                    InstallLog.Write(prereq.Name + ": installing.");
+                    bool ok = await PrerequisiteManager.InstallPrerequisiteAsync(prereq);
+                    InstallLog.Write(prereq.Name + ": " + (ok ? "installed" : "FAILED") + ".");
+                    if (!ok)
+                    {
+                        // Throwing stops all later steps, including extraction and
+                        // registration.
+                        throw new InvalidOperationException("Required component '" + prereq.Name + "' could not be installed.");
+                    }
+                }
+            }
+
+            // ── Pre-install actions ──
+            Step("StepPreInstall");
+            InstallLog.Section("Pre-install actions");
+            await HookManager.ExecuteHooksAsync(config.Hooks, "PreInstall", targetDir, config, progress, cancellationToken);
+
+            // ── Extract the embedded payload ──
+            Step("StepExtracting");
+            InstallLog.Section("Extracting files");
+            // Read the previous manifest before the new one is saved into the same directory,
+            // or orphan detection would compare the new manifest with itself.
+            InstallManifest? previousManifest = InstallManifest.Load(targetDir);
+            ExtractionResult extraction = await ExtractionEngine.ExtractPayloadAsync(targetDir, progress, cancellationToken);
+            InstallLog.Write($"{extraction.Files.Count} file(s) written to {targetDir}.");
+
+            // ── Shortcuts, PATH, startup, file associations ──
+            Step("StepShortcuts");
+            var createdShortcuts = new System.Collections.Generic.List<string>();
+            var createdShortcutFolders = new System.Collections.Generic.List<string>();
+            string mainExePath = Path.Combine(targetDir, config.MainExecutable);
+            // This file name is what makes a copy of Setup.exe start in uninstall mode.
+            string uninstallerPath = Path.Combine(targetDir, "Uninstall.exe");
+            // A blank icon setting becomes null rather than a path to the directory itself.
+            string? iconPath = string.IsNullOrWhiteSpace(config.IconFile) ? null : Path.Combine(targetDir, config.IconFile);
+
+            // With /NOICONS both shortcut lists stay empty, so the manifest records no
+            // shortcuts.
+            if (options.NoIcons)
+            {
+                InstallLog.Write("Shortcuts skipped (/NOICONS).");
+            }
+            else
+            {
+                if (config.CreateDesktopShortcut)
+                {
+                    createdShortcuts.Add(ShortcutManager.CreateDesktopShortcut(config.AppName, mainExePath, config.Description, allUsers, iconPath));
+                }
+
+                if (config.CreateStartMenuShortcut)
+                {
+                    createdShortcuts.Add(ShortcutManager.CreateStartMenuShortcut(config.AppName, mainExePath, config.Description, allUsers, config.StartMenuFolder, iconPath));
+                    if (!string.IsNullOrWhiteSpace(config.StartMenuFolder))
+                    {
+                        // The folder is recorded in the manifest only when a custom Start Menu
+                        // folder is set. The uninstall shortcut is created only in that case.
+                        createdShortcutFolders.Add(ShortcutManager.GetStartMenuFolderPath(config.StartMenuFolder, allUsers));
+                        if (config.CreateUninstallShortcut)
+                        {
+                            createdShortcuts.Add(ShortcutManager.CreateUninstallShortcut(config.AppName, uninstallerPath, allUsers, config.StartMenuFolder, iconPath));
+                        }
+                    }
+                }
+
+                foreach (string shortcut in createdShortcuts)
+                {
+                    InstallLog.Write("Shortcut created: " + shortcut);
+                }
+            }
+
+            if (config.OptionAddToPath)
+            {
+                EnvironmentManager.AddToPath(targetDir, allUsers);
+                InstallLog.Write("Added to PATH.");
+            }
+
+            if (config.OptionStartWithWindows)
+            {
+                EnvironmentManager.SetRunAtStartup(config.AppName, mainExePath, allUsers);
+                InstallLog.Write("Registered to run at startup.");
+            }
+
+            if (config.FileAssociations != null)
+            {
+                foreach (FileAssociation association in config.FileAssociations)
+                {
+                    FileAssociationManager.Register(association, mainExePath, allUsers);
+                    InstallLog.Write("File association registered: " + association.Extension + " -> " + association.ProgId);
+                }
+            }
+
+            // ── Post-install actions ──
+            Step("StepPostInstall");
+            InstallLog.Section("Post-install actions");
+            // Runs after shortcuts, PATH, startup and associations, but before the manifest
+            // and registry entry exist.
+            await HookManager.ExecuteHooksAsync(config.Hooks, "PostInstall", targetDir, config, progress, cancellationToken);
+
+            // ── Manifest, orphan cleanup, uninstall registry entry ──
+            Step("StepRegistering");
+            InstallManifest manifest = new InstallManifest
+            {
+                AppName = config.AppName,
+                AppVersion = config.AppVersion,
+                InstallScope = allUsers ? "AllUsers" : "PerUser",
+                InstallDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                Files = extraction.Files,
+                Directories = extraction.Directories,
+                Shortcuts = createdShortcuts,
+                ShortcutFolders = createdShortcutFolders
+            };
+            manifest.Save(targetDir);
+
+            if (previousManifest != null)
+            {
+                // Runs only on top of an earlier install with a manifest, after the new
+                // manifest is saved.
+                int removedOrphans = InstallManifest.RemoveOrphans(previousManifest, manifest, targetDir);
+                InstallLog.Write($"{removedOrphans} item(s) from the previous version removed.");
+            }
+
+            // Registered last, so an entry in Add/Remove Programs appears only after every
+            // earlier step completed without throwing.
+            RegistryManager.RegisterApp(config, targetDir, uninstallerPath, allUsers);
+            InstallLog.Write("Registered in Add/Remove Programs as '" + config.RegistryKeyName + "'.");
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace AppInstaller.Core {
@@ -31,12 +32,15 @@ namespace AppInstaller.Core {
     public static class HookManager {
         /// <summary>
         /// Hooks run in list order, one at a time. A failure on a hook with IgnoreErrors false is
-        /// rethrown and the remaining hooks do not run.
+        /// rethrown and the remaining hooks do not run. Cancelling stops before the next hook; a
+        /// hook already started runs to its end.
         /// </summary>
-        public static async Task ExecuteHooksAsync(List<InstallHook> hooks, string phase, string installDir, InstallerConfig config, IProgress<(int percent, string currentStep)>? progress = null) {
+        public static async Task ExecuteHooksAsync(List<InstallHook> hooks, string phase, string installDir, InstallerConfig config, IProgress<(int percent, string currentStep)>? progress = null, CancellationToken cancellationToken = default) {
             if (hooks == null || hooks.Count == 0) return;
 
             foreach (var hook in hooks) {
+                // Outside the try below, so IgnoreErrors cannot swallow a cancellation.
+                cancellationToken.ThrowIfCancellationRequested();
                 if (!string.Equals(hook.Phase, phase, StringComparison.OrdinalIgnoreCase)) continue;
                 if (string.IsNullOrWhiteSpace(hook.Executable)) continue;
 
