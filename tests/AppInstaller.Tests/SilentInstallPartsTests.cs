@@ -102,7 +102,7 @@ namespace AppInstaller.Tests
             string name = "ait" + Guid.NewGuid().ToString("N").Substring(0, 10);
             string exe = Path.Combine(dir.Path, name);
             File.Copy("/bin/sleep", exe);
-            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             using Process process = Process.Start(exe, "60");
             try
             {
