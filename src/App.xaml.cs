@@ -236,18 +236,18 @@ namespace AppInstaller
         /// <summary>What the run is about to do, in the log of the silent run and the wizard alike.</summary>
         internal static void LogTarget(InstallerConfig config, string targetDir, bool allUsers, ExistingInstall? detectedExisting)
         {
-        InstallLog.Write($"Application: {config.AppName} {config.AppVersion} ({config.Publisher})");
-        InstallLog.Write("Target directory: " + targetDir);
-        InstallLog.Write("Scope: " + (allUsers ? "AllUsers" : "PerUser"));
+            InstallLog.Write($"Application: {config.AppName} {config.AppVersion} ({config.Publisher})");
+            InstallLog.Write("Target directory: " + targetDir);
+            InstallLog.Write("Scope: " + (allUsers ? "AllUsers" : "PerUser"));
 
-        if (detectedExisting != null)
-        {
-            InstallLog.Write("Existing installation found: version " + detectedExisting.DisplayVersion + " at " + detectedExisting.InstallLocation);
-            // A positive result is an upgrade, zero a reinstall and a negative one a
-            // downgrade. A downgrade is only logged, not refused.
-            int versionComparison = UpgradeManager.CompareVersions(config.AppVersion, detectedExisting.DisplayVersion);
-            InstallLog.Write(versionComparison > 0 ? "This is an upgrade." : (versionComparison == 0 ? "This is a reinstall of the same version." : "This is a downgrade."));
-        }
+            if (detectedExisting != null)
+            {
+                InstallLog.Write("Existing installation found: version " + detectedExisting.DisplayVersion + " at " + detectedExisting.InstallLocation);
+                // A positive result is an upgrade, zero a reinstall and a negative one a
+                // downgrade. A downgrade is only logged, not refused.
+                int versionComparison = UpgradeManager.CompareVersions(config.AppVersion, detectedExisting.DisplayVersion);
+                InstallLog.Write(versionComparison > 0 ? "This is an upgrade." : (versionComparison == 0 ? "This is a reinstall of the same version." : "This is a downgrade."));
+            }
         }
 
         /// <summary>

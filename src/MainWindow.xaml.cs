@@ -299,8 +299,8 @@ namespace AppInstaller
             _exitCode = exitCode;
             ResultTitle.Text = _text.Format(titleKey, _config.AppName);
             ResultText.Text = message;
-            ResultBox.SetResourceReference(BackgroundProperty, exitCode == 0 ? "SuccessTintBrush" : "DangerTintBrush");
-            ResultBox.SetResourceReference(BorderBrushProperty, exitCode == 0 ? "SuccessBrush" : "DangerBrush");
+            ResultBox.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, exitCode == 0 ? "SuccessTintBrush" : "DangerTintBrush");
+            ResultBox.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, exitCode == 0 ? "SuccessBrush" : "DangerBrush");
             LaunchBox.Visibility = Visible(exitCode == 0 && !_uninstallMode && _config.LaunchAfterInstall);
             Show(Page.Result);
         }
