@@ -118,7 +118,9 @@ namespace AppInstaller.Core
                 if (InstallLog.IsEnabled)
                     arguments += " /LOG=\"" + InstallLog.FilePath + "\"";
 
-                using Process? process = Process.Start(new ProcessStartInfo(copy, arguments) { UseShellExecute = false });
+                // Started outside the install folder: a process whose current folder it is would
+                // keep Windows from deleting it.
+                using Process? process = Process.Start(new ProcessStartInfo(copy, arguments) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() });
                 InstallLog.Write("Cleanup started: " + copy + " " + arguments);
             }
             catch (Exception ex)
