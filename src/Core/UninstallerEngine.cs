@@ -35,16 +35,15 @@ namespace AppInstaller.Core
 
         public static bool RequiresElevation(InstallerConfig config, string targetDir)
         {
-            return IsAllUsers(config, targetDir) && !ScopeManager.IsAdministrator();
+            return IsAllUsers(config, InstallManifest.Load(targetDir)) && !ScopeManager.IsAdministrator();
         }
 
         /// <summary>
         /// The manifest records the scope the install used; without one, the scope of the
         /// registry entry decides.
         /// </summary>
-        private static bool IsAllUsers(InstallerConfig config, string targetDir)
+        private static bool IsAllUsers(InstallerConfig config, InstallManifest? manifest)
         {
-            InstallManifest? manifest = InstallManifest.Load(targetDir);
             if (manifest != null)
                 return string.Equals(manifest.InstallScope, "AllUsers", StringComparison.OrdinalIgnoreCase);
             return UpgradeManager.Detect(config)?.AllUsers == true;
@@ -56,7 +55,8 @@ namespace AppInstaller.Core
         /// </summary>
         public static void StartUninstallProcess(InstallerConfig config, string targetDir)
         {
-            bool allUsers = IsAllUsers(config, targetDir);
+            InstallManifest? recorded = InstallManifest.Load(targetDir);
+            bool allUsers = IsAllUsers(config, recorded);
             InstallLog.Write("Uninstalling from " + targetDir + " (" + (allUsers ? "AllUsers" : "PerUser") + ").");
 
             if (ProcessManager.IsAppRunning(config.MainExecutable, config.AppMutexName))
@@ -84,7 +84,7 @@ namespace AppInstaller.Core
 
             // A registered install whose manifest is gone keeps its files; only Uninstall.exe and
             // an emptied folder go.
-            InstallManifest manifest = InstallManifest.Load(targetDir) ?? new InstallManifest();
+            InstallManifest manifest = recorded ?? new InstallManifest();
             bool filesRemoved = manifest.Remove(targetDir);
             InstallLog.Write(filesRemoved ? manifest.Files.Count + " file(s) removed." : "Some files are still in use.");
 
