@@ -182,8 +182,10 @@ namespace AppInstaller.Core {
             bool noIcons = false,
             bool suppressMessageBoxes = false) {
             var arguments = new List<string> { "/ALLUSERS" };
+            // A backslash before the closing quote would escape it, so a trailing run of them, as
+            // in "C:\", is doubled; Windows reads each pair back as one.
             if (!string.IsNullOrWhiteSpace(installDirectory))
-                arguments.Add($"/DIR=\"{installDirectory}\"");
+                arguments.Add($"/DIR=\"{installDirectory + installDirectory.Substring(installDirectory.TrimEnd('\\').Length)}\"");
             if (!string.IsNullOrWhiteSpace(languageCode))
                 arguments.Add($"/LANG={languageCode}");
             if (!string.IsNullOrWhiteSpace(logPath))

@@ -124,7 +124,8 @@ namespace AppInstaller.Core {
                         var relativePath = Path.GetRelativePath(destinationDir, destinationPath);
                         result.Files.Add(relativePath);
 
-                        // Record any missing implicit parent directories created by CreateDirectory
+                        // Parents that were already there are recorded too: a reinstall's manifest
+                        // replaces the previous one, and the uninstall removes them only when empty.
                         for (var parent = Path.GetDirectoryName(relativePath); !string.IsNullOrEmpty(parent); parent = Path.GetDirectoryName(parent))
                             createdDirectories.Add(parent);
                     }

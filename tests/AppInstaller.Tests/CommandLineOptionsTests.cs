@@ -1,5 +1,5 @@
-using System.Linq;
-using System.Text.RegularExpressions;
+using System;
+using System.Diagnostics;
 using AppInstaller.Core;
 using Xunit;
 
@@ -40,17 +40,22 @@ namespace AppInstaller.Tests
             Assert.Null(options.LogPath);
         }
 
-        [Fact]
-        public void BuildElevationCommandLine_ParsesBackIntoTheSameProperties()
+        [Theory]
+        [InlineData(@"C:\Program Files\Tool")]
+        [InlineData(@"C:\")]
+        public void BuildElevationCommandLine_ParsesBackIntoTheSameProperties(string directory)
         {
-            string line = CommandLineOptions.BuildElevationCommandLine(@"C:\Program Files\Tool", "fr", @"C:\Temp\my log.txt", true, true);
-            // Split as Windows splits a command line: on spaces outside quotes.
-            string[] args = Regex.Matches(line, "(?:\"[^\"]*\"|[^ ])+").Select(m => m.Value).ToArray();
+            string line = CommandLineOptions.BuildElevationCommandLine(directory, "fr", @"C:\Temp\my log.txt", true, true);
+            // Split as Windows splits a command line (a backslash before a quote escapes it):
+            // Process applies the same rules to Arguments here, and printf echoes each argument.
+            using Process printf = Process.Start(new ProcessStartInfo("printf", "\"%s\\n\" " + line) { RedirectStandardOutput = true })!;
+            string[] args = printf.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            printf.WaitForExit();
 
             var options = CommandLineOptions.Parse(args);
 
             Assert.Equal("AllUsers", options.Scope);
-            Assert.Equal(@"C:\Program Files\Tool", options.InstallDirectory);
+            Assert.Equal(directory, options.InstallDirectory);
             Assert.Equal("fr", options.Language);
             Assert.Equal(@"C:\Temp\my log.txt", options.LogPath);
             Assert.True(options.NoIcons);
