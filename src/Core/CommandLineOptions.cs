@@ -182,14 +182,12 @@ namespace AppInstaller.Core {
             bool noIcons = false,
             bool suppressMessageBoxes = false) {
             var arguments = new List<string> { "/ALLUSERS" };
-            // A backslash before the closing quote would escape it, so a trailing run of them, as
-            // in "C:\", is doubled; Windows reads each pair back as one.
             if (!string.IsNullOrWhiteSpace(installDirectory))
-                arguments.Add($"/DIR=\"{installDirectory + installDirectory.Substring(installDirectory.TrimEnd('\\').Length)}\"");
+                arguments.Add("/DIR=" + Quote(installDirectory));
             if (!string.IsNullOrWhiteSpace(languageCode))
                 arguments.Add($"/LANG={languageCode}");
             if (!string.IsNullOrWhiteSpace(logPath))
-                arguments.Add($"/LOG=\"{logPath}\"");
+                arguments.Add("/LOG=" + Quote(logPath));
             if (noIcons)
                 arguments.Add("/NOICONS");
             if (suppressMessageBoxes)
@@ -197,6 +195,14 @@ namespace AppInstaller.Core {
 
             return string.Join(" ", arguments);
         }
+
+        /// <summary>
+        /// Quotes a value for a Windows command line. A backslash before the closing quote would
+        /// escape it, so a trailing run of them, as in "C:\", is doubled; Windows reads each pair
+        /// back as one.
+        /// </summary>
+        public static string Quote(string value) =>
+            "\"" + value + value.Substring(value.TrimEnd('\\').Length) + "\"";
 
         /// <summary>
         /// One line describing what was requested, for the install log.

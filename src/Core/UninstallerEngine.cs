@@ -113,10 +113,9 @@ namespace AppInstaller.Core
                 string copy = Path.Combine(Path.GetTempPath(), "Setup Cleanup " + Guid.NewGuid().ToString("N") + ".exe");
                 File.Copy(currentExe, copy, true);
 
-                // A trailing backslash would escape the closing quote on the command line.
-                string arguments = "/CLEANUP \"" + Path.TrimEndingDirectorySeparator(targetDir) + "\"";
+                string arguments = "/CLEANUP " + CommandLineOptions.Quote(targetDir);
                 if (InstallLog.IsEnabled)
-                    arguments += " /LOG=\"" + InstallLog.FilePath + "\"";
+                    arguments += " /LOG=" + CommandLineOptions.Quote(InstallLog.FilePath);
 
                 // Started outside the install folder: a process whose current folder it is would
                 // keep Windows from deleting it.
