@@ -18,19 +18,19 @@ namespace AppInstaller.Core
 
     public class LocalizationManager : INotifyPropertyChanged
     {
-        private static LocalizationManager _instance = null!;
+        private static LocalizationManager? _instance;
         /// <summary>
         /// Created on first access, which runs the language scan and OS detection.
         /// </summary>
         public static LocalizationManager Instance => _instance ?? (_instance = new LocalizationManager());
 
-        public event PropertyChangedEventHandler PropertyChanged = null!;
+        public event PropertyChangedEventHandler? PropertyChanged;
 
         private readonly Dictionary<string, string> _strings = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<LanguageInfo> _availableLanguages = new();
         public IReadOnlyList<LanguageInfo> AvailableLanguages => _availableLanguages;
 
-        private LanguageInfo _currentLanguage = null!;
+        private LanguageInfo _currentLanguage;
         public LanguageInfo CurrentLanguage
         {
             get => _currentLanguage;
