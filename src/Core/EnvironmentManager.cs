@@ -23,7 +23,6 @@ namespace AppInstaller.Core {
         /// </summary>
         public static void BroadcastEnvironmentChange() {
             try {
-                UIntPtr _;
                 SendMessageTimeout((IntPtr)HWND_BROADCAST, WM_SETTINGCHANGE, UIntPtr.Zero,
                     "Environment", SMTO_ABORTIFHUNG, 2000, out _);
             } catch { }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using AppInstaller.Core;
 
 namespace AppInstaller.Core {
     public class FileAssociation {

@@ -25,7 +25,7 @@ namespace AppInstaller.Core
                 {
                     // CardBgBrush must already be a SolidColorBrush. A missing key or another
                     // brush type throws here.
-                    Color card = ((System.Windows.Media.SolidColorBrush)resources["CardBgBrush"]).Color;
+                    Color card = ((SolidColorBrush)resources["CardBgBrush"]).Color;
                     ThemePalette accented = palette.WithAccent(accent.Value);
                     ThemeResources.SetBrush(resources, "AccentBrush", accented.Accent);
                     ThemeResources.SetBrush(resources, "AccentHoverBrush", accented.AccentHover);
