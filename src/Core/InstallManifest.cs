@@ -19,7 +19,7 @@ namespace AppInstaller.Core
         public string InstallScope { get; set; } = "PerUser";
         public string InstallDate { get; set; } = "";
 
-        /// <summary>Relative paths (forward slashes) of every payload file.</summary>
+        /// <summary>Relative paths of every payload file, with the separator of the system that wrote them.</summary>
         public List<string> Files { get; set; } = new();
 
         /// <summary>Relative paths of payload subdirectories, in discovery order.</summary>
@@ -219,7 +219,7 @@ namespace AppInstaller.Core
 
         /// <summary>
         /// Sorts by separator count, then by length, both descending: "a/b/c" before "a/b" before
-        /// "a". Both separator kinds count because manifest paths use forward slashes.
+        /// "a". Both separator kinds count, so a path with either separator sorts by its depth.
         /// </summary>
         private static IEnumerable<string> DeepestFirst(IEnumerable<string> directories) =>
             directories.OrderByDescending(d => d.Count(c => c == Path.DirectorySeparatorChar || c == Path.AltDirectorySeparatorChar))
