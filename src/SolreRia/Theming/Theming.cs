@@ -163,7 +163,7 @@ public static class ThemeCatalog
     /// <summary>
     /// "System" leads the list but has no palette; Exists accepts it and Get maps it.
     /// </summary>
-    public static IReadOnlyList<string> Names { get; } = new[] { "System" }.Concat(All.Select(p => p.Name)).ToArray();
+    public static IReadOnlyList<string> Names { get; } = new[] { SystemTheme }.Concat(All.Select(p => p.Name)).ToArray();
 
     public const string SystemTheme = "System";
 
